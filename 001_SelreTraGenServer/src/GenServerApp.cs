@@ -194,7 +194,9 @@ namespace SelreTra.GenServer
                     foreach (var kv in raw)
                     {
                         if (!(kv.Value is Dictionary<string, object>)) continue;
-                        try { d.Masters[kv.Key] = _ser.ConvertToType<MasterSpec>(kv.Value); }
+                        // Mono's ConvertToType cannot turn the object[] of switchRules into a list,
+                        // so each entry is read again as text.
+                        try { d.Masters[kv.Key] = _ser.Deserialize<MasterSpec>(_ser.Serialize(kv.Value)); }
                         catch { }
                     }
             }

@@ -358,7 +358,7 @@ namespace SelreTra.App
         {
             foreach (var r in _ranges)
             {
-                var p = _series.parameters.FirstOrDefault(x => x.code == r.Key);
+                var p = _series.parameters.FirstOrDefault(q => q.code == r.Key);
                 object pv;
                 if (p == null || p.type != "number") continue;
                 if (!v.@params.TryGetValue(r.Key, out pv)) continue;

@@ -82,10 +82,10 @@ namespace SelreTra.App
                     {
                         // Reopens the written package so the counts and issues below reflect what
                         // is on disk, not the in-memory build result.
-                        using (var pkg = OpcPackage.Open(output))
+                        using (var built = OpcPackage.Open(output))
                         {
-                            var issues = PackageValidator.Validate(pkg);
-                            msg.AppendLine("变体数: " + pkg.Catalog.series.Sum(s2 => s2.variants.Count));
+                            var issues = PackageValidator.Validate(built);
+                            msg.AppendLine("变体数: " + built.Catalog.series.Sum(s2 => s2.variants.Count));
                             msg.AppendLine("校验: " + issues.Count(i => i.Severity == "ERROR") + " 错误, "
                                 + issues.Count(i => i.Severity == "WARNING") + " 警告");
                             foreach (var i in issues)
