@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace SelreTra.Tests
 {
@@ -75,6 +80,77 @@ END-ISO-10303-21;
             File.WriteAllLines(Path.Combine(dir, "items.csv"), csvLines, Encoding.UTF8);
             Directory.CreateDirectory(Path.Combine(dir, "step"));
             foreach (var f in stepFiles) File.WriteAllText(Path.Combine(dir, "step", f), Tetra);
+        }
+    }
+
+    /// <summary>A generation server on a free localhost port, with its config, masters.json and folders in a temp dir.</summary>
+    sealed class GenServer : IDisposable
+    {
+        public readonly string Dir, ConfigPath;
+        public readonly int Port;
+        readonly Process _proc;
+        readonly List<Process> _others = new List<Process>();
+
+        public GenServer(string apiKey = "", int ratePerMin = 1000, int queueLimit = 50)
+        {
+            Dir = TestUtil.TempDir();
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            File.Copy(TestUtil.BinPath(Path.Combine("data", "masters.json")), Path.Combine(Dir, "masters.json"));
+            ConfigPath = Path.Combine(Dir, "genserver-config.json");
+            File.WriteAllText(ConfigPath, new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+            {
+                { "port", Port }, { "apiKey", apiKey }, { "dataDir", TestUtil.BinPath("data") },
+                { "mastersJson", Path.Combine(Dir, "masters.json") }, { "outputDir", Path.Combine(Dir, "output") },
+                { "jobsDir", Path.Combine(Dir, "jobs") }, { "workDir", Path.Combine(Dir, "work") }, { "mastersDir", Path.Combine(Dir, "masters") },
+                { "ratePerMin", ratePerMin }, { "queueLimit", queueLimit }
+            }));
+            _proc = TestUtil.Start("SelreTraGenServer.exe", "\"" + ConfigPath + "\"");
+            for (int i = 0; i < 100; i++)
+            {
+                try { if (Get("/health").Key == 200) return; } catch (WebException) { }
+                Thread.Sleep(200);
+            }
+            Dispose();
+            throw new TimeoutException("GenServer did not start");
+        }
+
+        /// <summary>Starts another program in this server's folder, stopped with the server.</summary>
+        public void StartBeside(string exe) { _others.Add(TestUtil.Start(exe, "", Dir)); }
+
+        public KeyValuePair<int, string> Get(string path, string apiKey = null, string cookie = null) { return Send("GET", path, null, apiKey, cookie); }
+        public KeyValuePair<int, string> Post(string path, string body, string apiKey = null, string cookie = null) { return Send("POST", path, body, apiKey, cookie); }
+
+        public HttpWebResponse Raw(string method, string path, string body = null, string apiKey = null, string cookie = null)
+        {
+            var req = (HttpWebRequest)WebRequest.Create("http://localhost:" + Port + path);
+            req.Method = method;
+            if (apiKey != null) req.Headers["X-Api-Key"] = apiKey;
+            if (cookie != null) req.Headers["Cookie"] = cookie;
+            if (body != null)
+            {
+                var b = Encoding.UTF8.GetBytes(body);
+                using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+            }
+            try { return (HttpWebResponse)req.GetResponse(); }
+            catch (WebException ex) { if (ex.Response == null) throw; return (HttpWebResponse)ex.Response; }
+        }
+
+        KeyValuePair<int, string> Send(string method, string path, string body, string apiKey, string cookie)
+        {
+            using (var r = Raw(method, path, body, apiKey, cookie))
+            using (var sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
+                return new KeyValuePair<int, string>((int)r.StatusCode, sr.ReadToEnd());
+        }
+
+        public static Dictionary<string, object> Json(string text) { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text); }
+
+        public void Dispose()
+        {
+            foreach (var p in _others) { try { p.Kill(); } catch { } }
+            try { _proc.Kill(); } catch { }
         }
     }
 }
