@@ -17,12 +17,12 @@ namespace SelreTra.Core
             _all = s.variants ?? new List<Variant>();
         }
 
-        private static string S(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
+        internal static string S(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
         /// <summary>
         /// Values compare as invariant text, ignoring case, so the double 10 equals "10" but not
         /// "10.0".
         /// </summary>
-        private static bool Eq(object a, object b) { return string.Equals(S(a), S(b), StringComparison.OrdinalIgnoreCase); }
+        internal static bool Eq(object a, object b) { return string.Equals(S(a), S(b), StringComparison.OrdinalIgnoreCase); }
         private static double D(object o) { return Convert.ToDouble(o, CultureInfo.InvariantCulture); }
 
         public bool CondMatches(RuleCond c, Dictionary<string, object> p)

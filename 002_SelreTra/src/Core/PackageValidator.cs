@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace SelreTra.Core
@@ -41,8 +40,8 @@ namespace SelreTra.Core
                     {
                         object val;
                         if (!prms.TryGetValue(p.code, out val)) { add("ERROR", v.modelCode, "缺少参数值: " + p.code); continue; }
-                        if (p.type == "enum" && !(p.values ?? new List<object>()).Any(x => Text(x).Equals(Text(val), StringComparison.OrdinalIgnoreCase)))
-                            add("ERROR", v.modelCode, "参数值不在候选值内: " + p.code + "=" + Text(val));
+                        if (p.type == "enum" && !(p.values ?? new List<object>()).Any(x => Configurator.Eq(x, val)))
+                            add("ERROR", v.modelCode, "参数值不在候选值内: " + p.code + "=" + Configurator.S(val));
                     }
                     if (string.IsNullOrEmpty(v.step) || !pkg.HasAsset(v.step)) add("ERROR", v.modelCode, "STEP 条目缺失: " + v.step);
                 }
@@ -51,7 +50,5 @@ namespace SelreTra.Core
             }
             return issues;
         }
-
-        private static string Text(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
     }
 }

@@ -28,8 +28,8 @@ namespace SelreTra.Core
                     double d;
                     ok = TryNum(val, out d) && values.Any(x => { double e; return TryNum(x, out e) && e == d; });
                 }
-                else ok = values.Any(x => string.Equals(Text(x), Text(val), StringComparison.OrdinalIgnoreCase));
-                if (!ok) return "value: " + p.code + "=" + Text(val);
+                else ok = values.Any(x => Configurator.Eq(x, val));
+                if (!ok) return "value: " + p.code + "=" + Configurator.S(val);
             }
             if (new Configurator(s).RuleViolated(new Variant { @params = prms })) return "rule";
             return null;
@@ -44,16 +44,14 @@ namespace SelreTra.Core
                 object val;
                 if (!prms.TryGetValue(m.Groups[1].Value, out val) || val == null) { missing = true; return ""; }
                 double d;
-                return !(val is string) && TryNum(val, out d) ? d.ToString(CultureInfo.InvariantCulture) : Text(val);
+                return !(val is string) && TryNum(val, out d) ? d.ToString(CultureInfo.InvariantCulture) : Configurator.S(val);
             });
             return missing ? null : code;
         }
 
-        private static string Text(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
-
         private static bool TryNum(object o, out double d)
         {
-            return double.TryParse(Text(o), NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+            return double.TryParse(Configurator.S(o), NumberStyles.Float, CultureInfo.InvariantCulture, out d);
         }
     }
 }
