@@ -248,7 +248,8 @@ namespace SelreTra.GenServer
             var req = ctx.Request;
             string path = req.Url.AbsolutePath.TrimEnd('/');
             var q = req.QueryString;
-            ctx.Response.AddHeader("Access-Control-Allow-Origin", "*");
+            // 管理接口不放开跨域: 其他站点的页面不得读取或修改配置
+            if (!path.StartsWith("/admin")) ctx.Response.AddHeader("Access-Control-Allow-Origin", "*");
             ctx.Response.AddHeader("Access-Control-Allow-Headers", "Content-Type, X-Api-Key");
             ctx.Response.AddHeader("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             if (req.HttpMethod == "OPTIONS") { ctx.Response.StatusCode = 204; ctx.Response.Close(); return; }
@@ -332,6 +333,10 @@ namespace SelreTra.GenServer
         // /admin /admin-config(GET) /admin-save(POST)
         static void HandleAdmin(HttpListenerContext ctx, string path)
         {
+            // 浏览器带来的 Origin 须与本服务同源, 否则拒绝 (本机浏览器中的外站页面不能借回环放行)
+            string origin = ctx.Request.Headers["Origin"];
+            if (!string.IsNullOrEmpty(origin) && !string.Equals(origin, "http://" + ctx.Request.Url.Authority, StringComparison.OrdinalIgnoreCase))
+            { TryWriteJson(ctx, 403, new { error = "admin_cross_origin" }); return; }
             // 登录接口(无需预先鉴权): 验证密码 -> 设 Cookie
             if (path == "/admin-login" && ctx.Request.HttpMethod == "POST")
             {
@@ -732,19 +737,20 @@ function saveTtl(){
                 TryWriteJson(ctx, 200, new { ok = true, hit = hits });
                 return;
             }
-            // 队列满保护
+            // 队列满保护 (检查与写入在同一锁内, 并发请求不会越过上限)
+            Job job;
             lock (_rateLock)
             {
                 if (CountQueued() >= _cfg.queueLimit) { TryWriteJson(ctx, 429, new { error = "queue_busy" }); return; }
+                job = new Job
+                {
+                    id = Guid.NewGuid().ToString("N").Substring(0, 12),
+                    token = Guid.NewGuid().ToString("N"),
+                    items = miss,
+                    created = DateTime.UtcNow.Ticks
+                };
+                WriteJob(job);
             }
-            var job = new Job
-            {
-                id = Guid.NewGuid().ToString("N").Substring(0, 12),
-                token = Guid.NewGuid().ToString("N"),
-                items = miss,
-                created = DateTime.UtcNow.Ticks
-            };
-            WriteJob(job);
             TryWriteJson(ctx, 200, new { jobId = job.id, token = job.token, hit = hits });
         }
 

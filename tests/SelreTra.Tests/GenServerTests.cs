@@ -81,6 +81,12 @@ namespace SelreTra.Tests
             using (var s = new GenServer())
             {
                 Assert.Contains("masters.json", s.Get("/admin").Value);
+                // A page of another site, open in a browser on this host, can neither read nor change the config.
+                using (var cross = s.Raw("POST", "/admin-save", "{\"ratePerMin\":9}", origin: "http://other.example"))
+                {
+                    Assert.Equal(403, (int)cross.StatusCode);
+                    Assert.Null(cross.Headers["Access-Control-Allow-Origin"]);
+                }
                 Assert.Equal(1000, GenServer.Json(s.Get("/admin-config").Value)["ratePerMin"]);
                 Assert.Contains("SC_master.prt", (string)GenServer.Json(s.Get("/admin-masters").Value)["masters"]);
 
@@ -91,7 +97,8 @@ namespace SelreTra.Tests
                 Directory.CreateDirectory(Path.Combine(s.Dir, "output", "SC", "SC32-75"));
                 Assert.Equal(1, GenServer.Json(s.Post("/admin-clear-output", "").Value)["cleared"]);
 
-                Assert.Equal(200, s.Post("/admin-save", "{\"ratePerMin\":7,\"adminKey\":\"pw\"}").Key);
+                using (var own = s.Raw("POST", "/admin-save", "{\"ratePerMin\":7,\"adminKey\":\"pw\"}", origin: "http://localhost:" + s.Port))
+                    Assert.Equal(200, (int)own.StatusCode);
                 Assert.Equal(7, GenServer.Json(File.ReadAllText(s.ConfigPath))["ratePerMin"]);
 
                 var denied = s.Get("/admin-config");

@@ -123,10 +123,11 @@ END-ISO-10303-21;
         public KeyValuePair<int, string> Get(string path, string apiKey = null, string cookie = null) { return Send("GET", path, null, apiKey, cookie); }
         public KeyValuePair<int, string> Post(string path, string body, string apiKey = null, string cookie = null) { return Send("POST", path, body, apiKey, cookie); }
 
-        public HttpWebResponse Raw(string method, string path, string body = null, string apiKey = null, string cookie = null)
+        public HttpWebResponse Raw(string method, string path, string body = null, string apiKey = null, string cookie = null, string origin = null)
         {
             var req = (HttpWebRequest)WebRequest.Create("http://localhost:" + Port + path);
             req.Method = method;
+            if (origin != null) req.Headers["Origin"] = origin;
             if (apiKey != null) req.Headers["X-Api-Key"] = apiKey;
             if (cookie != null) req.Headers["Cookie"] = cookie;
             if (body != null)
