@@ -58,6 +58,21 @@ namespace SelreTra.Tests
         }
 
         [Fact]
+        public void RowsMayShareAStepFileOrNameOneInASubfolder()
+        {
+            var dir = TestUtil.TempDir();
+            var res = Build(dir, new Series { code = "S1" },
+                new[] { "model,bore,step_file", "A,10,a.step", "B,20,a.step", "C,30,sub/c.step" }, "a.step", "sub/c.step");
+            Assert.True(res.Ok, string.Join(";", res.Errors));
+            using (var pkg = OpcPackage.Open(res.OutputPath))
+            {
+                var variants = pkg.Catalog.series.Single().variants;
+                Assert.Equal(new[] { "A", "B", "C" }, variants.Select(v => v.modelCode));
+                Assert.True(variants.All(v => pkg.HasAsset(v.step)));
+            }
+        }
+
+        [Fact]
         public void PackageOfAnotherSchemaVersionIsRefused()
         {
             var dir = TestUtil.TempDir();

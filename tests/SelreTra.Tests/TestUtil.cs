@@ -38,9 +38,9 @@ namespace SelreTra.Tests
             return p;
         }
 
-        public static int Run(string exe, string args)
+        public static int Run(string exe, string args, string workDir = null)
         {
-            using (var p = Start(exe, args))
+            using (var p = Start(exe, args, workDir))
             {
                 if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(exe + " " + args); }
                 return p.ExitCode;
@@ -79,7 +79,11 @@ END-ISO-10303-21;
         {
             File.WriteAllLines(Path.Combine(dir, "items.csv"), csvLines, Encoding.UTF8);
             Directory.CreateDirectory(Path.Combine(dir, "step"));
-            foreach (var f in stepFiles) File.WriteAllText(Path.Combine(dir, "step", f), Tetra);
+            foreach (var f in stepFiles)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, "step", f)));
+                File.WriteAllText(Path.Combine(dir, "step", f), Tetra);
+            }
         }
     }
 

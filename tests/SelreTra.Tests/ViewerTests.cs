@@ -129,6 +129,12 @@ namespace SelreTra.Tests
             Assert.Contains("校验: 0 错误, 0 警告", log);
             Assert.Equal(0, TestUtil.Run("SelreTra.exe", "--selftest \"" + opc + "\""));
 
+            // A bare output name builds in the working folder, and a failed build still writes its log.
+            Assert.Equal(0, TestUtil.Run("SelreTra.exe", "--build items.csv step c.opc", dir));
+            Assert.Contains("BUILD OK", File.ReadAllText(Path.Combine(dir, "build.log")));
+            Assert.Equal(1, TestUtil.Run("SelreTra.exe", "--build items.csv none new/c.opc", dir));
+            Assert.Contains("BUILD FAILED", File.ReadAllText(Path.Combine(dir, "new", "build.log")));
+
             using (var zip = ZipFile.Open(opc, ZipArchiveMode.Update)) zip.GetEntry("step/b.step").Delete();
             Assert.Equal(1, TestUtil.Run("SelreTra.exe", "--selftest \"" + opc + "\""));
             Assert.Equal(1, TestUtil.Run("SelreTra.exe", "--selftest \"" + Path.Combine(dir, "items.csv") + "\""));

@@ -371,6 +371,8 @@ namespace SelreTra.App
 
         private void BuildGrid()
         {
+            // No series is chosen before the first tree pick or after a package is opened.
+            if (_series == null) return;
             var dt = new System.Data.DataTable();
             dt.Columns.Add("modelCode");
             foreach (var p in _series.parameters) dt.Columns.Add(p.code);
@@ -433,6 +435,8 @@ namespace SelreTra.App
             if (sfd.ShowDialog() != true) return;
             try
             {
+                // The dialog has confirmed overwriting, and Create mode refuses an existing file.
+                if (File.Exists(sfd.FileName)) File.Delete(sfd.FileName);
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("model_code," + string.Join(",", _series.parameters.Select(p => p.code)) + ",step_file");
                 using (var zip = ZipFile.Open(sfd.FileName, ZipArchiveMode.Create))
@@ -485,7 +489,8 @@ namespace SelreTra.App
         {
             var selRow = _searchGrid.SelectedItem as DataRowView;
             if (selRow == null || _searchResult == null) return;
-            int idx = _searchGrid.SelectedIndex;
+            // The table row keeps its place in the result list when the grid is sorted.
+            int idx = selRow.Row.Table.Rows.IndexOf(selRow.Row);
             if (idx < 0 || idx >= _searchResult.Count) return;
             var hit = _searchResult[idx];
             foreach (TreeViewItem catItem in _tree.Items)
@@ -575,7 +580,16 @@ namespace SelreTra.App
                     {
                         var p = (ParameterDef)cb.Tag;
                         var items = cb.Items.OfType<ComboItem>().ToList();
-                        cb.ItemsSource = items.Select(x => new ComboItem(x.Value, DisplayText(p, x.Value))).ToList();
+                        // New items clear the selection; the guard keeps ParamChanged from dropping
+                        // the chosen value, which is then selected again.
+                        _refreshing = true;
+                        try
+                        {
+                            cb.ItemsSource = items.Select(x => new ComboItem(x.Value, DisplayText(p, x.Value))).ToList();
+                            if (_sel.ContainsKey(p.code))
+                                cb.SelectedItem = cb.Items.OfType<ComboItem>().FirstOrDefault(x => EqStr(x.Value, _sel[p.code]));
+                        }
+                        finally { _refreshing = false; }
                     }
                 }
             }

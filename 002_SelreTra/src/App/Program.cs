@@ -96,7 +96,6 @@ namespace SelreTra.App
                     {
                         msg.AppendLine("产物校验失败: " + ex.Message);
                         Environment.ExitCode = 1;
-                        return;
                     }
                 }
                 else
@@ -104,7 +103,9 @@ namespace SelreTra.App
                     Environment.ExitCode = 1;
                 }
                 // GetDirectoryName returns null for a root path. The "." fallback then puts
-                // build.log in the current directory.
+                // build.log in the current directory. A failed build has not made the output
+                // folder yet.
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)) ?? ".");
                 File.WriteAllText(Path.Combine(Path.GetDirectoryName(output) ?? ".", "build.log"), msg.ToString(), System.Text.Encoding.UTF8);
                 return;
             }

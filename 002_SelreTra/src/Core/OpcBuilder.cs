@@ -119,7 +119,8 @@ namespace SelreTra.Core
                     series = new List<Series> { series }
                 };
                 // The caller's Series is modified: its variants are replaced here and attachments
-                // are appended below, so building twice from one Series repeats the attachments.
+                // are appended below, each only once, so building twice from one Series lists
+                // them once.
                 series.variants = variants;
 
                 // A fresh GUID folder keeps concurrent builds apart, and the finally below removes
@@ -130,10 +131,12 @@ namespace SelreTra.Core
                 {
                     foreach (var v in variants)
                     {
-                        var src = Path.Combine(stepDir, Path.GetFileName(v.step.Replace('/', '\\')));
+                        // The source is the step_file cell as checked above, subfolder included.
+                        var src = Path.Combine(stepDir, v.step.Substring("step/".Length));
                         var dst = Path.Combine(tmpDir, v.step.Replace('/', '\\'));
                         Directory.CreateDirectory(Path.GetDirectoryName(dst));
-                        File.Copy(src, dst);
+                        // Rows may share one STEP file; its later copies overwrite the first.
+                        File.Copy(src, dst, true);
                     }
                     foreach (var a in attachments ?? new List<BuildAttachmentSpec>())
                     {
@@ -143,15 +146,18 @@ namespace SelreTra.Core
                         Directory.CreateDirectory(Path.Combine(tmpDir, "docs", kindDir));
                         File.Copy(a.source, Path.Combine(tmpDir, rel.Replace('/', '\\')), true);
                         series.attachments = series.attachments ?? new List<Attachment>();
-                        series.attachments.Add(new Attachment { kind = a.kind, lang = a.lang, path = rel, model = a.model });
+                        if (!series.attachments.Any(x => x.kind == a.kind && x.lang == a.lang && x.path == rel && x.model == a.model))
+                            series.attachments.Add(new Attachment { kind = a.kind, lang = a.lang, path = rel, model = a.model });
                     }
-                    var ser = new JavaScriptSerializer();
+                    // As in OpcPackage, the default length limit would reject a large catalog.
+                    var ser = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
                     var json = ser.Serialize(cat);
                     // The UTF-8 encoding built with true writes a byte-order mark, which the
                     // StreamReader in OpcPackage skips.
                     File.WriteAllText(Path.Combine(tmpDir, "catalog.json"), json, new UTF8Encoding(true));
 
-                    Directory.CreateDirectory(Path.GetDirectoryName(outPath));
+                    // A bare file name has an empty directory name, so the full path is used.
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outPath)));
                     // CreateFromDirectory throws if the target file exists, so an earlier package
                     // is deleted first.
                     if (File.Exists(outPath)) File.Delete(outPath);

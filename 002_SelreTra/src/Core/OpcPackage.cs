@@ -22,7 +22,8 @@ namespace SelreTra.Core
         public static OpcPackage Open(string path)
         {
             var pkg = new OpcPackage { Path = path, _zip = ZipFile.OpenRead(path) };
-            pkg.LoadCatalog();
+            try { pkg.LoadCatalog(); }
+            catch { pkg.Dispose(); throw; }
             return pkg;
         }
 
@@ -30,7 +31,8 @@ namespace SelreTra.Core
         public static OpcPackage OpenStream(Stream stream, string sourceName)
         {
             var pkg = new OpcPackage { Path = sourceName, _stream = stream, _zip = new ZipArchive(stream, ZipArchiveMode.Read) };
-            pkg.LoadCatalog();
+            try { pkg.LoadCatalog(); }
+            catch { pkg.Dispose(); throw; }
             return pkg;
         }
 
