@@ -17,13 +17,13 @@ namespace SelreTra.Core
             _all = s.variants ?? new List<Variant>();
         }
 
-        internal static string S(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
+        internal static string AsText(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
         /// <summary>
         /// Values compare as invariant text, ignoring case, so the double 10 equals "10" but not
         /// "10.0".
         /// </summary>
-        internal static bool Eq(object a, object b) { return string.Equals(S(a), S(b), StringComparison.OrdinalIgnoreCase); }
-        private static double D(object o) { return Convert.ToDouble(o, CultureInfo.InvariantCulture); }
+        internal static bool Eq(object a, object b) { return string.Equals(AsText(a), AsText(b), StringComparison.OrdinalIgnoreCase); }
+        private static double AsNumber(object o) { return Convert.ToDouble(o, CultureInfo.InvariantCulture); }
 
         public bool CondMatches(RuleCond c, Dictionary<string, object> p)
         {
@@ -39,15 +39,16 @@ namespace SelreTra.Core
                     {
                         var arr = c.Value as object[]; return arr != null && arr.Any(x => Eq(val, x));
                     }
-                // D throws on non-numeric text, and the exception propagates out of ValidVariants.
-                case "gt": return D(val) > D(c.Value);
-                case "ge": return D(val) >= D(c.Value);
-                case "lt": return D(val) < D(c.Value);
-                case "le": return D(val) <= D(c.Value);
+                // AsNumber throws on non-numeric text, and the exception propagates out of
+                // ValidVariants.
+                case "gt": return AsNumber(val) > AsNumber(c.Value);
+                case "ge": return AsNumber(val) >= AsNumber(c.Value);
+                case "lt": return AsNumber(val) < AsNumber(c.Value);
+                case "le": return AsNumber(val) <= AsNumber(c.Value);
                 case "between":
                     {
                         // Both bounds are inclusive, so [10, 20] accepts 10 and 20.
-                        var arr = c.Value as object[]; return arr != null && arr.Length == 2 && D(val) >= D(arr[0]) && D(val) <= D(arr[1]);
+                        var arr = c.Value as object[]; return arr != null && arr.Length == 2 && AsNumber(val) >= AsNumber(arr[0]) && AsNumber(val) <= AsNumber(arr[1]);
                     }
                 // An unknown op never matches. In If this makes the rule inert, and in Then every
                 // variant meeting If is pruned.

@@ -41,7 +41,7 @@ namespace SelreTra.Core
                         object val;
                         if (!prms.TryGetValue(p.code, out val)) { add("ERROR", v.modelCode, "缺少参数值: " + p.code); continue; }
                         if (p.type == "enum" && !(p.values ?? new List<object>()).Any(x => Configurator.Eq(x, val)))
-                            add("ERROR", v.modelCode, "参数值不在候选值内: " + p.code + "=" + Configurator.S(val));
+                            add("ERROR", v.modelCode, "参数值不在候选值内: " + p.code + "=" + Configurator.AsText(val));
                     }
                     if (string.IsNullOrEmpty(v.step) || !pkg.HasAsset(v.step)) add("ERROR", v.modelCode, "STEP 条目缺失: " + v.step);
                 }

@@ -29,7 +29,7 @@ namespace SelreTra.Core
                     ok = TryNum(val, out d) && values.Any(x => { double e; return TryNum(x, out e) && e == d; });
                 }
                 else ok = values.Any(x => Configurator.Eq(x, val));
-                if (!ok) return "value: " + p.code + "=" + Configurator.S(val);
+                if (!ok) return "value: " + p.code + "=" + Configurator.AsText(val);
             }
             if (new Configurator(s).RuleViolated(new Variant { @params = prms })) return "rule";
             return null;
@@ -44,14 +44,14 @@ namespace SelreTra.Core
                 object val;
                 if (!prms.TryGetValue(m.Groups[1].Value, out val) || val == null) { missing = true; return ""; }
                 double d;
-                return !(val is string) && TryNum(val, out d) ? d.ToString(CultureInfo.InvariantCulture) : Configurator.S(val);
+                return !(val is string) && TryNum(val, out d) ? d.ToString(CultureInfo.InvariantCulture) : Configurator.AsText(val);
             });
             return missing ? null : code;
         }
 
         private static bool TryNum(object o, out double d)
         {
-            return double.TryParse(Configurator.S(o), NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+            return double.TryParse(Configurator.AsText(o), NumberStyles.Float, CultureInfo.InvariantCulture, out d);
         }
     }
 }
