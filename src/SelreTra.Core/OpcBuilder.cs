@@ -109,7 +109,7 @@ namespace SelreTra.Core
                 // 组装 catalog 骨架
                 var cat = new Catalog
                 {
-                    schemaVersion = "1.0", catalogName = catalogName, catalogNameEn = catalogName,
+                    schemaVersion = OpcPackage.SupportedSchemaVersion, catalogName = catalogName, catalogNameEn = catalogName,
                     catalogVersion = catalogVersion, defaultLang = "zh", langs = new List<string> { "zh", "en" },
                     categories = new List<Category> { new Category
                     {

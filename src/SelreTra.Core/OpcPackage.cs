@@ -54,7 +54,7 @@ namespace SelreTra.Core
                 // The ordinal comparison only picks the message: "2.0" asks for an upgrade, while
                 // "0.9" or a missing version reports incompatible. Any mismatch throws.
                 if (String.Compare(sv, SupportedSchemaVersion, StringComparison.Ordinal) > 0)
-                    throw new InvalidDataException("数据包格式版本 " + sv + " 高于软件支持的 1.0, 请升级软件");
+                    throw new InvalidDataException("数据包格式版本 " + sv + " 高于软件支持的 " + SupportedSchemaVersion + ", 请升级软件");
                 throw new InvalidDataException("数据包格式版本不兼容或数据包损坏: " + (sv.Length == 0 ? "(无版本号)" : sv));
             }
         }
