@@ -9,7 +9,7 @@ using SelreTra.Core;
 
 namespace SelreTra.App
 {
-    /// <summary>--build manifest.json 的内容(支持编辑元数据)</summary>
+    /// <summary>--build --meta meta.json 的内容(支持编辑元数据)</summary>
     public class BuildMeta
     {
         public Series series { get; set; }
@@ -31,8 +31,8 @@ namespace SelreTra.App
             }
             if (args.Length >= 4 && args[0] == "--build")
             {
-                var manifest = args[1];
-                var model = args[2];
+                var csvPath = args[1];
+                var stepDir = args[2];
                 var output = args[3];
                 string seriesCode = "S1";
                 string metaPath = null;
@@ -50,15 +50,15 @@ namespace SelreTra.App
                     var ser = new JavaScriptSerializer();
                     var meta = ser.Deserialize<BuildMeta>(File.ReadAllText(metaPath, System.Text.Encoding.UTF8));
                     series = meta.series ?? new Series();
-                    // Parameters are auto-detected from the manifest only when the meta file
+                    // Parameters are auto-detected from the CSV only when the meta file
                     // supplies none.
                     if (series.parameters == null || series.parameters.Count == 0)
-                        series.parameters = OpcBuilder.AutoDetectParameters(manifest);
+                        series.parameters = OpcBuilder.AutoDetectParameters(csvPath);
                     attachments = meta.attachments ?? new List<BuildAttachmentSpec>();
                 }
                 else
                 {
-                    series = new Series { parameters = OpcBuilder.AutoDetectParameters(manifest) };
+                    series = new Series { parameters = OpcBuilder.AutoDetectParameters(csvPath) };
                 }
                 // --series (default "S1") only fills code and names that the meta file leaves
                 // empty. Values from the meta file win.
@@ -71,7 +71,7 @@ namespace SelreTra.App
                 // Any variants in the meta file are dropped before building.
                 series.variants = new List<Variant>();
                 var res = OpcBuilder.Build(output, "恒越气动目录", "0.1", "ACT", "产品", "Products",
-                    series, manifest, model, attachments);
+                    series, csvPath, stepDir, attachments);
                 var msg = new System.Text.StringBuilder();
                 msg.AppendLine(res.Ok ? "BUILD OK: " + output : "BUILD FAILED");
                 foreach (var e in res.Errors) msg.AppendLine("  [错误] " + e);
