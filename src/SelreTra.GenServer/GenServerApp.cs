@@ -116,17 +116,17 @@ namespace SelreTra.GenServer
         static void ResolvePaths()
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            Func<string, string> R = p =>
+            Func<string, string> resolve = p =>
             {
                 if (string.IsNullOrEmpty(p)) return null;
                 return Path.IsPathRooted(p) ? p : Path.GetFullPath(Path.Combine(baseDir, p));
             };
-            _cfg.dataDir = R(_cfg.dataDir);
-            _cfg.mastersJson = R(_cfg.mastersJson);
-            _cfg.mastersDir = R(_cfg.mastersDir);
-            _cfg.outputDir = R(_cfg.outputDir);
-            _cfg.jobsDir = R(_cfg.jobsDir);
-            _cfg.workDir = R(_cfg.workDir);
+            _cfg.dataDir = resolve(_cfg.dataDir);
+            _cfg.mastersJson = resolve(_cfg.mastersJson);
+            _cfg.mastersDir = resolve(_cfg.mastersDir);
+            _cfg.outputDir = resolve(_cfg.outputDir);
+            _cfg.jobsDir = resolve(_cfg.jobsDir);
+            _cfg.workDir = resolve(_cfg.workDir);
             if (string.IsNullOrEmpty(_cfg.nxBin)) _cfg.nxBin = AutoDetectNxBin();
             foreach (var d in new[] { _cfg.outputDir, _cfg.jobsDir, _cfg.workDir })
                 if (d != null) Directory.CreateDirectory(d);
@@ -235,8 +235,7 @@ namespace SelreTra.GenServer
         static string SafeName(string s)
         {
             var sb = new StringBuilder();
-            string t = s ?? "";
-            foreach (char c in t)
+            foreach (char c in s ?? "")
                 if (char.IsLetterOrDigit(c) || c == '-' || c == '_') sb.Append(c);
             return sb.Length > 0 ? sb.ToString() : "_";
         }
@@ -935,8 +934,7 @@ function saveTtl(){
             string file = parts[parts.Length - 1];
             if (!Regex.IsMatch(series, @"^[A-Za-z0-9][A-Za-z0-9_\-]*$") || !Regex.IsMatch(file, @"^[A-Za-z0-9][A-Za-z0-9_\-]*\.(stp|step)$"))
             { TryWriteJson(ctx, 400, new { error = "invalid_path" }); return; }
-            string dir = Path.Combine(Path.Combine(_cfg.outputDir, SafeName(series), Path.GetFileNameWithoutExtension(file)), file);
-            string path = Path.Combine(Path.GetDirectoryName(dir) ?? "", Path.GetFileName(dir));
+            string path = Path.Combine(_cfg.outputDir, SafeName(series), Path.GetFileNameWithoutExtension(file), file);
             // 直接读 step 文件
             if (!File.Exists(path)) { TryWriteJson(ctx, 404, new { error = "not_generated" }); return; }
             var bytes = File.ReadAllBytes(path);
